@@ -65,6 +65,7 @@ namespace MellaVio.Tests
             tab.Value = "  ";
             Assert.Equal(new[] { "Syrino" }, ToyRegistrar.GetAllCategories());
             tab.Value = " Toys ";
+            Assert.Equal(new[] { "Toys" }, ToyRegistrar.GetAllCategories());
 
             Assert.False(PieceManager.Instance.Pieces.Single(piece => piece.PiecePrefab.name == "RWtoys_cone").Config.Enabled);
             Assert.Null(Host.FindPiece("RWtoys_cone"));
