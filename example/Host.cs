@@ -39,6 +39,8 @@ namespace MellaVio.Example
             netScene.m_prefabs.AddRange(VanillaPrefabs.Select(prefabName => new GameObject(prefabName)));
 
             PrefabManager.Instance.RaiseOnPrefabsRegistered();
+            // The plug-in registers once the ZNetScene is up; the cap ends the wait in a world
+            // where no toy can be registered.
             while (!PieceManager.Instance.Pieces.Any() && Time.time < 1f)
             {
                 FrameLoop.Run(Time.deltaTime);

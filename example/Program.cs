@@ -42,7 +42,10 @@ namespace MellaVio.Example
                 }
                 else if (words[0] == "look" && Host.Copies(toyName).Any())
                 {
-                    Host.Copies(toyName).ToList().ForEach(Look);
+                    for (int copy = 0; copy < Host.Copies(toyName).Count; copy++)
+                    {
+                        Look(Host.Copies(toyName)[copy], copy + 1);
+                    }
                 }
                 else if ((words[0] == "hover" || words[0] == "use") && Host.Copies(toyName).Any())
                 {
@@ -86,9 +89,9 @@ namespace MellaVio.Example
             }
         }
 
-        private static void Look(GameObject toy)
+        private static void Look(GameObject toy, int copyNumber)
         {
-            Console.WriteLine(toy.name + ":");
+            Console.WriteLine(toy.name + ", copy " + copyNumber + ":");
             foreach (Component component in toy.transform.GetComponentsInChildren<Component>(true))
             {
                 Light light = component as Light;

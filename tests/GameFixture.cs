@@ -9,7 +9,7 @@ namespace MellaVio.Tests
     /// ToyRegistrar keeps its state in statics, so the plug-in loads once: in a fresh game folder
     /// whose settings file is written first, in a world that lacks the currency item RWc_Snake.
     /// </summary>
-    public sealed class GameFixture
+    public sealed class GameFixture : IDisposable
     {
         private const string Settings =
             "[General]\n" +
@@ -27,9 +27,10 @@ namespace MellaVio.Tests
             "RWtoys_musketeer = [Wood][2.5]\n" +
             "RWtoys_Clown = [Gold][5]\n";
 
+        private readonly string gameFolder = Path.Combine(Path.GetTempPath(), "MellaVioTests-" + Guid.NewGuid().ToString("N"));
+
         public GameFixture()
         {
-            string gameFolder = Path.Combine(Path.GetTempPath(), "MellaVioTests-" + Guid.NewGuid().ToString("N"));
             ConfigPath = Path.Combine(gameFolder, "BepInEx", "config", "MellaVio.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             File.WriteAllText(ConfigPath, Settings);
@@ -40,6 +41,12 @@ namespace MellaVio.Tests
         public string ConfigPath { get; }
 
         public string StartLog { get; }
+
+        public void Dispose()
+        {
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            Directory.Delete(gameFolder, true);
+        }
 
         /// <summary>
         /// What the action prints; a sound shows as a "Sound:" line.
