@@ -33,25 +33,22 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
 
         public string Name { get; }
-
-        public string Version { get; }
     }
 
+    /// <summary>
+    /// This loader starts one plug-in and checks no dependencies.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
-
-        public string DependencyGUID { get; }
     }
 }
 
@@ -59,16 +56,16 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogError(object data)
         {
-            Console.WriteLine("Error: [" + SourceName + "] " + data);
+            Console.WriteLine("Error: [" + sourceName + "] " + data);
         }
     }
 }

@@ -18,18 +18,55 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 up => new Vector3(0f, 1f, 0f);
-        public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 forward => new Vector3(0f, 0f, 1f);
+        public static Vector3 zero
+        {
+            get { return new Vector3(0f, 0f, 0f); }
+        }
 
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static Vector3 up
+        {
+            get { return new Vector3(0f, 1f, 0f); }
+        }
 
-        public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
-        public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        public static Vector3 right
+        {
+            get { return new Vector3(1f, 0f, 0f); }
+        }
+
+        public static Vector3 forward
+        {
+            get { return new Vector3(0f, 0f, 1f); }
+        }
+
+        public static Vector3 operator +(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        }
+
+        public static Vector3 operator -(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        }
+
+        public static Vector3 operator *(Vector3 a, float d)
+        {
+            return new Vector3(a.x * d, a.y * d, a.z * d);
+        }
+
+        public static Vector3 Scale(Vector3 a, Vector3 b)
+        {
+            return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
+        }
+
+        public static Vector3 Min(Vector3 a, Vector3 b)
+        {
+            return new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
+        }
+
+        public static Vector3 Max(Vector3 a, Vector3 b)
+        {
+            return new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
+        }
 
         public override string ToString()
         {
@@ -61,7 +98,10 @@ namespace UnityEngine
             this.w = w;
         }
 
-        public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+        public static Quaternion identity
+        {
+            get { return new Quaternion(0f, 0f, 0f, 1f); }
+        }
 
         /// <summary>
         /// The angle is in degrees; a positive angle turns counter-clockwise looking down the axis.
@@ -141,13 +181,40 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
 
-        public static float Sin(float f) => (float)Math.Sin(f);
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Max(float a, float b) => Math.Max(a, b);
-        public static int Clamp(int value, int min, int max) => Math.Min(Math.Max(value, min), max);
-        public static float Clamp01(float value) => Math.Min(Math.Max(value, 0f), 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float Repeat(float t, float length) => t - (float)Math.Floor(t / length) * length;
+        public static float Sin(float f)
+        {
+            return (float)Math.Sin(f);
+        }
+
+        public static float Min(float a, float b)
+        {
+            return Math.Min(a, b);
+        }
+
+        public static float Max(float a, float b)
+        {
+            return Math.Max(a, b);
+        }
+
+        public static int Clamp(int value, int min, int max)
+        {
+            return Math.Min(Math.Max(value, min), max);
+        }
+
+        public static float Clamp01(float value)
+        {
+            return Math.Min(Math.Max(value, 0f), 1f);
+        }
+
+        public static float Lerp(float a, float b, float t)
+        {
+            return a + (b - a) * Clamp01(t);
+        }
+
+        public static float Repeat(float t, float length)
+        {
+            return t - (float)Math.Floor(t / length) * length;
+        }
 
         public static float SmoothStep(float from, float to, float t)
         {
@@ -172,10 +239,20 @@ namespace UnityEngine
             this.a = a;
         }
 
-        public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
+        public static Color white
+        {
+            get { return new Color(1f, 1f, 1f, 1f); }
+        }
 
-        public static Color operator *(Color color, float d) => new Color(color.r * d, color.g * d, color.b * d, color.a * d);
+        public static Color black
+        {
+            get { return new Color(0f, 0f, 0f, 1f); }
+        }
+
+        public static Color operator *(Color color, float d)
+        {
+            return new Color(color.r * d, color.g * d, color.b * d, color.a * d);
+        }
 
         public static Color Lerp(Color a, Color b, float t)
         {
