@@ -246,6 +246,18 @@ namespace MellaVio
             StopKey();
         }
 
+        /// <summary>
+        /// The bulb's materials are this toy's own copies from Renderer.materials, so they go with
+        /// the toy.
+        /// </summary>
+        private void OnDestroy()
+        {
+            for (int i = 0; i < bulbMaterials.Length; ++i)
+            {
+                UnityEngine.Object.Destroy(bulbMaterials[i].Material);
+            }
+        }
+
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             // Holding the key, a missing pivot or a turn already in progress makes the interaction

@@ -27,7 +27,13 @@ namespace UnityEngine
 
         public static void Destroy(Object target, float delay)
         {
-            FrameLoop.ScheduleDestroy((GameObject)target, delay);
+            // Only a GameObject has a place in the scene to leave; a material is left to the
+            // garbage collector.
+            GameObject gameObject = target as GameObject;
+            if (gameObject != null)
+            {
+                FrameLoop.ScheduleDestroy(gameObject, delay);
+            }
         }
     }
 }
