@@ -22,14 +22,9 @@ namespace MellaVio
         private const float RobotJumpDuration = 0.3f;
         private const float FullTurn = 360f;
         private const float PlaneSpinDuration = 7f;
-        /// <summary>
-        /// PlaneTotalDegrees and PlaneDegreesPerSecond are written out from these: 50 turns times
-        /// 360 is 18000 degrees, and 18000 over 7 seconds is about 2571.43 degrees per second.
-        /// Change them together.
-        /// </summary>
         private const float PlaneFullTurns = 50f;
-        private const float PlaneTotalDegrees = 18000f;
-        private const float PlaneDegreesPerSecond = 2571.4285f;
+        private const float PlaneTotalDegrees = PlaneFullTurns * FullTurn;
+        private const float PlaneDegreesPerSecond = PlaneTotalDegrees / PlaneSpinDuration;
         /// <summary>
         /// Set once by the Configure methods and shared by every toy; null means that toy plays no
         /// sound.
