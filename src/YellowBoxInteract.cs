@@ -276,7 +276,7 @@ namespace MellaVio
                 return;
             }
 
-            if (Time.time - lastAdvanceTime < 0.5f)
+            if (Time.time - lastAdvanceTime < RotationDuration)
             {
                 return;
             }
