@@ -41,7 +41,7 @@ namespace MellaVio
 
             if (networkView != null)
             {
-                networkView.Register(RockRpcName, new Action<long>(RpcRockHorse));
+                networkView.Register(RockRpcName, RpcRockHorse);
             }
         }
 
