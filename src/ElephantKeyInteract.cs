@@ -184,7 +184,7 @@ namespace MellaVio
             }
 
             Renderer[] renderers = GetComponentsInChildren<Renderer>(true);
-            bool firstBoundsPoint = false;
+            bool hasBounds = false;
             Vector3 localMinimum = Vector3.zero;
             Vector3 localMaximum = Vector3.zero;
 
@@ -207,11 +207,11 @@ namespace MellaVio
                                 bounds.extents,
                                 new Vector3(xSign, ySign, zSign));
                             Vector3 localCorner = transform.InverseTransformPoint(worldCorner);
-                            if (!firstBoundsPoint)
+                            if (!hasBounds)
                             {
                                 localMinimum = localCorner;
                                 localMaximum = localCorner;
-                                firstBoundsPoint = true;
+                                hasBounds = true;
                             }
                             else
                             {
@@ -224,7 +224,7 @@ namespace MellaVio
             }
 
             // No renderer found: use a 2 by 2 by 2 box lifted half a unit.
-            if (!firstBoundsPoint)
+            if (!hasBounds)
             {
                 interactionCollider.center = new Vector3(0f, 0.5f, 0f);
                 interactionCollider.size = new Vector3(2f, 2f, 2f);
@@ -421,10 +421,10 @@ namespace MellaVio
 
                 // Renderer.materials returns per-renderer instances, so the colour changes below
                 // affect only this toy. The set skips materials that were already recorded.
-                Material[] sharedMaterials = item.materials;
-                for (int materialIndex = 0; materialIndex < sharedMaterials.Length; ++materialIndex)
+                Material[] rendererMaterials = item.materials;
+                for (int materialIndex = 0; materialIndex < rendererMaterials.Length; ++materialIndex)
                 {
-                    Material material = sharedMaterials[materialIndex];
+                    Material material = rendererMaterials[materialIndex];
                     if (material == null || !seen.Add(material))
                     {
                         continue;
