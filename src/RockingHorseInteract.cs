@@ -107,12 +107,12 @@ namespace MellaVio
             interactionObject.transform.SetParent(transform, false);
             // Falls back from piece_nonsolid to piece, then to this object's own layer, whenever a
             // layer name is not defined.
-            int nonSolidLayer = LayerMask.NameToLayer("piece_nonsolid");
-            if (nonSolidLayer < 0)
+            int interactionLayer = LayerMask.NameToLayer("piece_nonsolid");
+            if (interactionLayer < 0)
             {
-                nonSolidLayer = LayerMask.NameToLayer("piece");
+                interactionLayer = LayerMask.NameToLayer("piece");
             }
-            interactionObject.layer = nonSolidLayer >= 0 ? nonSolidLayer : gameObject.layer;
+            interactionObject.layer = interactionLayer >= 0 ? interactionLayer : gameObject.layer;
 
             BoxCollider interactionCollider = interactionObject.AddComponent<BoxCollider>();
             // A solid collider is used so the player's interaction raycast can hit it.
