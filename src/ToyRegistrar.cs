@@ -298,7 +298,7 @@ namespace MellaVio
                 }
             }
 
-            bool isEggRobot =
+            bool isWindUpToy =
                 string.Equals(registration.PrefabName, "RWtoys_Robot_Egg", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(registration.PrefabName, "RWtoys_elephant", StringComparison.OrdinalIgnoreCase);
 
@@ -316,7 +316,7 @@ namespace MellaVio
                 }
             }
 
-            if (isEggRobot)
+            if (isWindUpToy)
             {
                 if (prefab.GetComponent<ElephantKeyInteract>() == null)
                 {
