@@ -40,8 +40,7 @@ namespace MellaVio
 
             ToyRegistrar.InitConfig(Config);
 
-            var categories = ToyRegistrar.GetAllCategories();
-            foreach (string category in categories)
+            foreach (string category in ToyRegistrar.GetAllCategories())
             {
                 PieceManager.Instance.AddPieceCategory(category);
             }
